@@ -59,6 +59,60 @@ public class CutTests : IDisposable
         Local<Command>(name).Invoke();
     }
 
+    // A recording of a known length: an ASF Header Object holding only a File Properties Object
+    // with its Play Duration (100-ns units) and Preroll (milliseconds).
+    string Record(string name, long playDuration, long preroll)
+    {
+        var header = new byte[134];
+        new Guid("75B22630-668E-11CF-A6D9-00AA0062CE6C").ToByteArray().CopyTo(header, 0);
+        BitConverter.GetBytes(134L).CopyTo(header, 16);
+        new Guid("8CABDCA1-A947-11CF-8EE4-00C00C205365").ToByteArray().CopyTo(header, 30);
+        BitConverter.GetBytes(104L).CopyTo(header, 46);
+        BitConverter.GetBytes(playDuration).CopyTo(header, 94);
+        BitConverter.GetBytes(preroll).CopyTo(header, 110);
+        string file = Path.Combine(folder, name);
+        File.WriteAllBytes(file, header);
+        return file;
+    }
+
+    // Starts the add-in on folder, then plays its recording show.dvr-ms of 12.3456789 seconds.
+    void Play()
+    {
+        Record("show.dvr-ms", 153456789, 3000);
+        Launch();
+        SetFolder("SetSource");
+        Local<FileList>("FileList").Files.Cast<Command>().Single().Invoke();
+    }
+
+    static void Seek(double seconds)
+    {
+        AddInHost.Current.MediaCenterEnvironment.MediaExperience.Transport.Position = TimeSpan.FromSeconds(seconds);
+    }
+
+    static void Mark(double start, double end)
+    {
+        Seek(start);
+        Invoke("StartSegment");
+        Seek(end);
+        Invoke("EndSegment");
+    }
+
+    static string Output(Command command)
+    {
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            command.Invoke();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+
     static string[] Descriptions(IList list)
     {
         return list.Cast<ModelItem>().Select(item => item.Description).ToArray();
@@ -144,5 +198,85 @@ public class CutTests : IDisposable
         Invoke("Back");
         Assert.Equal(CutUI, Class1.s_session.CurrentPage.Uri);
         Assert.Same(files, Local<FileList>("FileList"));
+    }
+
+    [Fact]
+    public void PlayMarksTheWholeRecording()
+    {
+        Play();
+        ClipList clips = Local<ClipList>("ClipList");
+        Assert.Equal("show.dvr-ms", Local<FileList>("FileList").CurrentFile);
+        Assert.Equal("00:00:00", clips.SegmentStart);
+        Assert.Equal("00:00:12.3450000", clips.SegmentEnd);
+    }
+
+    [Fact]
+    public void PlayingARecordingThatIsGoneShowsADialog()
+    {
+        string file = Record("show.dvr-ms", 153456789, 3000);
+        Launch();
+        SetFolder("SetSource");
+        File.Delete(file);
+        Assert.Equal("dialog File Doesn't Exist: file://" + file, Output((Command)Local<FileList>("FileList").Files[0]).Trim());
+        Assert.Null(Local<FileList>("FileList").CurrentFile);
+    }
+
+    [Fact]
+    public void SegmentStartAndEndMarkThePlayingPosition()
+    {
+        Launch();
+        Invoke("StartSegment");
+        Assert.Equal("00:00:00", Local<ClipList>("ClipList").SegmentStart);
+
+        Play();
+        Mark(2.5, 6);
+        Assert.Equal("00:00:06", Local<ClipList>("ClipList").Position);
+        Assert.Equal("00:00:02.5000000", Local<ClipList>("ClipList").SegmentStart);
+        Assert.Equal("00:00:06", Local<ClipList>("ClipList").SegmentEnd);
+    }
+
+    [Fact]
+    public void AddSegmentKeepsSegmentsOfTwoSecondsOrMore()
+    {
+        Play();
+        ClipList clips = Local<ClipList>("ClipList");
+        Mark(2.5, 4);
+        Invoke("AddSegment");
+        Mark(6, 3);
+        Invoke("AddSegment");
+        Assert.Empty(clips.Clips);
+        Assert.Equal("00:00:03", clips.SegmentEnd);
+
+        Mark(3, 5);
+        Invoke("AddSegment");
+        Assert.Equal(new[] { "show.dvr-ms\t00:00:03\t00:00:05" }, Descriptions(clips.Clips));
+        Assert.Equal("00:00:00", clips.SegmentStart);
+        Assert.Equal("00:00:00", clips.SegmentEnd);
+    }
+
+    [Fact]
+    public void DelSelectedSegmentRemovesTheSelectedClip()
+    {
+        Play();
+        ClipList clips = Local<ClipList>("ClipList");
+        Mark(0, 2);
+        Invoke("AddSegment");
+        Mark(3, 5);
+        Invoke("AddSegment");
+        ((Command)clips.Clips[0]).Invoke();
+        Invoke("DelSelSegment");
+        Assert.Equal(new[] { "show.dvr-ms\t00:00:03\t00:00:05" }, Descriptions(clips.Clips));
+    }
+
+    [Fact]
+    public void DelAllSegmentsEmptiesTheClips()
+    {
+        Play();
+        Mark(0, 2);
+        Invoke("AddSegment");
+        Mark(3, 5);
+        Invoke("AddSegment");
+        Invoke("DelAllSegment");
+        Assert.Empty(Local<ClipList>("ClipList").Clips);
     }
 }
