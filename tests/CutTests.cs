@@ -279,4 +279,33 @@ public class CutTests : IDisposable
         Invoke("DelAllSegment");
         Assert.Empty(Local<ClipList>("ClipList").Clips);
     }
+
+    [Fact]
+    public void CombinedSegmentsWritesTheClipsIntoANewRecording()
+    {
+        Play();
+        SetFolder("SetDest");
+        Mark(1, 3.5);
+        Invoke("AddSegment");
+        Mark(5, 9);
+        Invoke("AddSegment");
+        string dialog = Output(Local<Command>("CombineSegments"));
+
+        string combined = Directory.GetFiles(folder, "*.dvr-ms").Single(file => !file.EndsWith("show.dvr-ms"));
+        Assert.Equal("dialog Combine Complete: " + combined, dialog.Trim());
+        string show = Path.Combine(folder, "show.dvr-ms");
+        Assert.Equal(new[] { show + "\t10000000\t35000000", show + "\t50000000\t90000000" }, File.ReadAllLines(combined));
+        Assert.Empty(Local<ClipList>("ClipList").Clips);
+    }
+
+    [Fact]
+    public void CombinedSegmentsShowsWriteFailedWhenNoFileCameOut()
+    {
+        Play();
+        Local<ClipList>("ClipList").OutputDirectory = Path.Combine(folder, "gone");
+        Mark(1, 3.5);
+        Invoke("AddSegment");
+        Assert.StartsWith("dialog Write Failed: " + Path.Combine(folder, "gone"), Output(Local<Command>("CombineSegments")));
+        Assert.Empty(Local<ClipList>("ClipList").Clips);
+    }
 }
