@@ -59,26 +59,26 @@ public class CutTests : IDisposable
         Local<Command>(name).Invoke();
     }
 
-    // A recording of a known length: an ASF Header Object holding only a File Properties Object
+    // A recording of 12.3456789 seconds: an ASF Header Object holding only a File Properties Object
     // with its Play Duration (100-ns units) and Preroll (milliseconds).
-    string Record(string name, long playDuration, long preroll)
+    string Record(string name)
     {
         var header = new byte[134];
         new Guid("75B22630-668E-11CF-A6D9-00AA0062CE6C").ToByteArray().CopyTo(header, 0);
         BitConverter.GetBytes(134L).CopyTo(header, 16);
         new Guid("8CABDCA1-A947-11CF-8EE4-00C00C205365").ToByteArray().CopyTo(header, 30);
         BitConverter.GetBytes(104L).CopyTo(header, 46);
-        BitConverter.GetBytes(playDuration).CopyTo(header, 94);
-        BitConverter.GetBytes(preroll).CopyTo(header, 110);
+        BitConverter.GetBytes(153456789L).CopyTo(header, 94);
+        BitConverter.GetBytes(3000L).CopyTo(header, 110);
         string file = Path.Combine(folder, name);
         File.WriteAllBytes(file, header);
         return file;
     }
 
-    // Starts the add-in on folder, then plays its recording show.dvr-ms of 12.3456789 seconds.
+    // Starts the add-in on folder, then plays its recording show.dvr-ms.
     void Play()
     {
-        Record("show.dvr-ms", 153456789, 3000);
+        Record("show.dvr-ms");
         Launch();
         SetFolder("SetSource");
         Local<FileList>("FileList").Files.Cast<Command>().Single().Invoke();
@@ -213,7 +213,7 @@ public class CutTests : IDisposable
     [Fact]
     public void PlayingARecordingThatIsGoneShowsADialog()
     {
-        string file = Record("show.dvr-ms", 153456789, 3000);
+        string file = Record("show.dvr-ms");
         Launch();
         SetFolder("SetSource");
         File.Delete(file);
