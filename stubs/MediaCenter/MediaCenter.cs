@@ -78,6 +78,7 @@ namespace Microsoft.MediaCenter
                 if (new Guid(reader.ReadBytes(16)) != HeaderObject)
                     throw new InvalidDataException(file + " is not an ASF file");
                 long headerSize = reader.ReadInt64();
+                // Each child object starts with its GUID and then its 64-bit size.
                 for (long start = 30; start < headerSize; start += reader.ReadInt64())
                 {
                     reader.BaseStream.Position = start;
