@@ -22,11 +22,11 @@ namespace ETcut
 public interface IStreamBufferRecComp
 {
 [MethodImpl(MethodImplOptions.PreserveSig)] 
-void Initialize([In, MarshalAs(UnmanagedType.LPWStr)] string pszTargetFilename, [In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecProfileRef);
+int Initialize([In, MarshalAs(UnmanagedType.LPWStr)] string pszTargetFilename, [In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecProfileRef);
 [MethodImpl(MethodImplOptions.PreserveSig)] 
 void Append([In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecording);
 [MethodImpl(MethodImplOptions.PreserveSig)] 
-void AppendEx([In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecording, [In] Int64 rtStart, [In] Int64 rtStop);
+int AppendEx([In, MarshalAs(UnmanagedType.LPWStr)] string pszSBRecording, [In] Int64 rtStart, [In] Int64 rtStop);
 [MethodImpl(MethodImplOptions.PreserveSig)] 
 uint GetCurrentLength(out int pcSeconds);
 [MethodImpl(MethodImplOptions.PreserveSig)] 
@@ -324,9 +324,7 @@ public string	path;
     public string CurrentFile {
           get { return currentFile; }
           set { 
-	       // Only the file name is kept; CombineSegments puts the source directory back in front
-	       // of it, so changing the source after clips are added points those clips at the new
-	       // folder.
+	       // Only the file name is kept; AddSegment puts the source directory back in front of it.
 	       currentFile=value.Substring(value.LastIndexOf(Path.DirectorySeparatorChar)+1);
 	  }
     }
@@ -459,10 +457,10 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
     if ((ET.FileList.CurrentFile!=null) && (SegEnd.Subtract(SegStart)>=ts2))
      {SegmentInfo si = new SegmentInfo();
       si.SegmentId = Guid.NewGuid();
-      si.FileName = ET.FileList.CurrentFile;
+      si.FileName = ET.FileList.path + ET.FileList.CurrentFile;
       si.SegmentStart = SegStart;
       si.SegmentEnd = SegEnd;
-      si.Description = si.FileName+'\t'+si.SegmentStart+'\t'+si.SegmentEnd;
+      si.Description = ET.FileList.CurrentFile+'\t'+si.SegmentStart+'\t'+si.SegmentEnd;
       _list.Add(si);
       SelectedClip = si.SegmentId;
       SegStart = ts0;
@@ -491,9 +489,6 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
       {
      SegmentInfo[] segments = new SegmentInfo[_list.Count];
      _list.CopyTo(segments,0);
-     // The list is emptied before the output is written, so the clips are gone even when the write
-     // fails.
-     _list.Clear();
 
      // Playback is set back to normal speed before the recording component is used.
      AddInHost.Current.MediaCenterEnvironment.MediaExperience.Transport.PlayRate=1.0f;
@@ -505,15 +500,17 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
      string outfile = destination+Guid.NewGuid().ToString()+@".dvr-ms";
      // The first segment's file is passed as the profile reference, so the output takes its format
      // from that recording. Every later file is appended with that same profile.
-     component.Initialize(outfile,ET.FileList.path + segments[0].FileName);
-     for (int i=0;i<segments.Length;i++)
-	component.AppendEx(ET.FileList.path + segments[i].FileName,segments[i].SegmentStart.Ticks,segments[i].SegmentEnd.Ticks);
+     int hr = component.Initialize(outfile,segments[0].FileName);
+     for (int i=0;hr>=0 && i<segments.Length;i++)
+	hr = component.AppendEx(segments[i].FileName,segments[i].SegmentStart.Ticks,segments[i].SegmentEnd.Ticks);
      component.Close();
      Marshal.ReleaseComObject(component);;
-     // Success is judged only by whether the output file exists after Close.
-     if (File.Exists(outfile))     
+     // Success needs every call to succeed and the output file to exist after Close; only then is
+     // the list emptied.
+     if (hr>=0 && File.Exists(outfile))     
+     {_list.Clear();
      AddInHost.Current.MediaCenterEnvironment.Dialog(outfile,
-                                        "Combine Complete",DialogButtons.Ok,0,true);
+                                        "Combine Complete",DialogButtons.Ok,0,true);}
      else
      AddInHost.Current.MediaCenterEnvironment.Dialog(outfile,
                                         "Write Failed",DialogButtons.Ok,0,true);          				

@@ -289,6 +289,10 @@ public class CutTests : IDisposable
         Invoke("AddSegment");
         Mark(5, 9);
         Invoke("AddSegment");
+        Class1.s_session.GoToPage(Settings);
+        Local<DirList>("DirList").ShowChildDir(Path.Combine(folder, "sub"));
+        Invoke("SetSource");
+        Invoke("Back");
         string dialog = Output(Local<Command>("CombineSegments"));
 
         string combined = Directory.GetFiles(folder, "*.dvr-ms").Single(file => !file.EndsWith("show.dvr-ms"));
@@ -306,6 +310,6 @@ public class CutTests : IDisposable
         Mark(1, 3.5);
         Invoke("AddSegment");
         Assert.StartsWith("dialog Write Failed: " + Path.Combine(folder, "gone"), Output(Local<Command>("CombineSegments")));
-        Assert.Empty(Local<ClipList>("ClipList").Clips);
+        Assert.Single(Local<ClipList>("ClipList").Clips);
     }
 }
