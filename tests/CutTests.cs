@@ -118,11 +118,11 @@ public class CutTests : IDisposable
         return list.Cast<ModelItem>().Select(item => item.Description).ToArray();
     }
 
-    // Opens folder on the Settings page, invokes one of its buttons and goes back.
-    void SetFolder(string button)
+    // Opens dir (folder unless named) on the Settings page, invokes one of its buttons and goes back.
+    void SetFolder(string button, string dir = null)
     {
         Class1.s_session.GoToPage(Settings);
-        Local<DirList>("DirList").ShowChildDir(folder);
+        Local<DirList>("DirList").ShowChildDir(dir ?? folder);
         Invoke(button);
         Invoke("Back");
     }
@@ -289,10 +289,7 @@ public class CutTests : IDisposable
         Invoke("AddSegment");
         Mark(5, 9);
         Invoke("AddSegment");
-        Class1.s_session.GoToPage(Settings);
-        Local<DirList>("DirList").ShowChildDir(Path.Combine(folder, "sub"));
-        Invoke("SetSource");
-        Invoke("Back");
+        SetFolder("SetSource", Path.Combine(folder, "sub"));
         string dialog = Output(Local<Command>("CombineSegments"));
 
         string combined = Directory.GetFiles(folder, "*.dvr-ms").Single(file => !file.EndsWith("show.dvr-ms"));
