@@ -313,7 +313,7 @@ public string	path;
 		{
 		PlayFileInfo pi = new PlayFileInfo();		
 		pi.Description = f.Substring(f.LastIndexOf(Path.DirectorySeparatorChar)+1);
-		pi.FileLocaiton = @"file://" + f;
+		pi.FileLocation = @"file://" + f;
 		_list.Add(pi);
 		}	     
 	    }
@@ -347,17 +347,17 @@ protected override void Dispose(bool disposing)
 public class PlayFileInfo: Command
 {
 
-public string	FileLocaiton;
+public string	FileLocation;
 
 protected override void OnInvoked() 
 {
 	base.OnInvoked();
 
-        if (File.Exists(FileLocaiton.Substring(7)))
+        if (File.Exists(FileLocation.Substring(7)))
         {
-	ET.FileList.CurrentFile=FileLocaiton;
+	ET.FileList.CurrentFile=FileLocation;
 	
-        AddInHost.Current.MediaCenterEnvironment.PlayMedia(MediaType.Video,FileLocaiton,false); 
+        AddInHost.Current.MediaCenterEnvironment.PlayMedia(MediaType.Video,FileLocation,false); 
         
 	ET.ClipList.SegmentStart = "0";
         // The Duration metadata is read as text and split on '.' and ':' into hours, minutes,
@@ -373,7 +373,7 @@ protected override void OnInvoked()
                                 	).TotalSeconds.ToString();
         }
         else 
-        {AddInHost.Current.MediaCenterEnvironment.Dialog(FileLocaiton,
+        {AddInHost.Current.MediaCenterEnvironment.Dialog(FileLocation,
                                         "File Doesn't Exist",DialogButtons.Ok,0,true);
          }
  
