@@ -270,7 +270,7 @@ public string	path;
     public FileList()
     {
         ET.FileList=this;
-        path=(string)Config.GetSetting("Source");
+        path=Config.GetSetting("Source");
         // On first run the recorded-TV path from the registry is used, falling back to the first
         // logical drive. Setting it through the property also stores it.
         if (path==null)
@@ -399,7 +399,7 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
     public ClipList()
     {
      ET.ClipList=this;
-     destination=(string)Config.GetSetting("Output");
+     destination=Config.GetSetting("Output");
      // On first run the user's video folder from the registry is used, falling back to the first
      // logical drive.
      if (destination==null)
@@ -494,7 +494,7 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
      AddInHost.Current.MediaCenterEnvironment.MediaExperience.Transport.PlayRate=1.0f;
      IStreamBufferRecComp component =
       Activator.CreateInstance(
-	Type.GetTypeFromCLSID(new System.Guid("D682C4BA-A90A-42FE-B9E1-03109849C423"))) as IStreamBufferRecComp;
+	Type.GetTypeFromCLSID(new Guid("D682C4BA-A90A-42FE-B9E1-03109849C423"))) as IStreamBufferRecComp;
      // A new GUID name means each combine writes a new file and never overwrites an earlier
      // output.
      string outfile = destination+Guid.NewGuid().ToString()+@".dvr-ms";
@@ -504,7 +504,7 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
      for (int i=0;hr>=0 && i<segments.Length;i++)
 	hr = component.AppendEx(segments[i].FileName,segments[i].SegmentStart.Ticks,segments[i].SegmentEnd.Ticks);
      component.Close();
-     Marshal.ReleaseComObject(component);;
+     Marshal.ReleaseComObject(component);
      // Success needs every call to succeed and the output file to exist after Close; only then is
      // the list emptied.
      if (hr>=0 && File.Exists(outfile))     
