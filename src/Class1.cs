@@ -364,12 +364,12 @@ protected override void OnInvoked()
         // seconds and fraction; only the first three digits of the fraction are taken as
         // milliseconds, so "01:02:03.4567" gives 3723.456 seconds. A fraction shorter than three
         // digits or fewer than four fields makes this line throw.
-        string[] sma=AddInHost.Current.MediaCenterEnvironment.MediaExperience.MediaMetadata["Duration"].ToString().Replace('.',':').Split(":".ToCharArray());
+        string[] durationParts=AddInHost.Current.MediaCenterEnvironment.MediaExperience.MediaMetadata["Duration"].ToString().Replace('.',':').Split(":".ToCharArray());
         ET.ClipList.SegmentEnd = new TimeSpan(0 /*Day*/,
-                                	int.Parse(sma[0])/*Hour*/,
-                                	int.Parse(sma[1])/*Minute*/,
-                                	int.Parse(sma[2])/*Second*/,
-                                	int.Parse(sma[3].Substring(0,3))/*Millisecond*/
+                                	int.Parse(durationParts[0])/*Hour*/,
+                                	int.Parse(durationParts[1])/*Minute*/,
+                                	int.Parse(durationParts[2])/*Second*/,
+                                	int.Parse(durationParts[3].Substring(0,3))/*Millisecond*/
                                 	).TotalSeconds.ToString();
         }
         else 
@@ -388,11 +388,10 @@ public Guid	SelectedClip=Guid.Empty;
 
 private ArrayListDataSet _list;
 
-private TimeSpan ts0 = new TimeSpan(0,0,0);
-private TimeSpan ts2 = new TimeSpan(0,0,2);
+private TimeSpan minSegmentLength = new TimeSpan(0,0,2);
 
-private TimeSpan SegStart = new TimeSpan(0,0,0);
-private TimeSpan SegEnd = new TimeSpan(0,0,0);
+private TimeSpan SegStart = TimeSpan.Zero;
+private TimeSpan SegEnd = TimeSpan.Zero;
 
 
 
@@ -434,14 +433,14 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
     get { return SegStart.ToString(); }
     // The value is seconds as text, converted to 100-nanosecond ticks; "12.5" becomes 125000000
     // ticks. A string that does not parse as a double throws here.
-    set { SegStart=new TimeSpan((long)(double.Parse(value)*10000000));
+    set { SegStart=new TimeSpan((long)(double.Parse(value)*TimeSpan.TicksPerSecond));
     FirePropertyChanged("SegmentStart");}
     }
     
     public string SegmentEnd {
     get { return SegEnd.ToString(); 
         }
-    set { SegEnd=new TimeSpan((long)(double.Parse(value)*10000000));
+    set { SegEnd=new TimeSpan((long)(double.Parse(value)*TimeSpan.TicksPerSecond));
     FirePropertyChanged("SegmentEnd");}
     }
     
@@ -454,7 +453,7 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
     // A segment is kept only when it is at least two seconds long, which also rejects an end
     // before the start. After adding, start and end are reset to zero, so the next segment needs
     // both points marked again.
-    if ((ET.FileList.CurrentFile!=null) && (SegEnd.Subtract(SegStart)>=ts2))
+    if ((ET.FileList.CurrentFile!=null) && (SegEnd.Subtract(SegStart)>=minSegmentLength))
      {SegmentInfo si = new SegmentInfo();
       si.SegmentId = Guid.NewGuid();
       si.FileName = ET.FileList.path + ET.FileList.CurrentFile;
@@ -463,8 +462,8 @@ private TimeSpan SegEnd = new TimeSpan(0,0,0);
       si.Description = ET.FileList.CurrentFile+'\t'+si.SegmentStart+'\t'+si.SegmentEnd;
       _list.Add(si);
       SelectedClip = si.SegmentId;
-      SegStart = ts0;
-      SegEnd = ts0;
+      SegStart = TimeSpan.Zero;
+      SegEnd = TimeSpan.Zero;
      }
     }
     
